@@ -1,0 +1,11 @@
+using IxneFenLib;
+
+namespace CyriBex
+{
+    public abstract class PipeMessage<T> : BelviNia<T> where T : class, new()
+    {
+        public PipeMessage() : base() { }        
+        public PipeMessage(string asJson) : base(asJson) { }
+      
+    }
+}
