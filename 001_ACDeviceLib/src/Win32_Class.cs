@@ -70,7 +70,7 @@ namespace ACDeviceLib
     public ManagementObject GetParent()
     {
       ManagementObject result = null;
-      SetupApi.DEVINST devInst;
+      IxneFenLib.SetupApi.DEVINST devInst;
       // This only proceeds when the device's PNPDeviceID resolves to a device node.
       SetupApi.CR_RESULT cmResult = SetupApi.CM_Locate_DevNodeA(out devInst, this.Get<string>("PNPDeviceID"), 0);
       if (cmResult == SetupApi.CR_RESULT.CR_SUCCESS)
