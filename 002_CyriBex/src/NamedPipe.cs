@@ -193,16 +193,14 @@ namespace CyriBex
                                     }
                                     else
                                     {
-                                        if (!pipeStream.IsConnected)
+                                        // A 0-byte read means the peer closed the pipe (Mono keeps IsConnected true then).
+                                        Disconnected();
+                                        if (!TryReconnect())
                                         {
-                                            Disconnected();
-                                            if (!TryReconnect())
-                                            {
-                                                Logger.LogWarn($"{className}.{MethodBase.GetCurrentMethod().Name} : TryReconnect failed");
-                                            }
-                                            exitLoop = true;
-                                            break;
+                                            Logger.LogWarn($"{className}.{MethodBase.GetCurrentMethod().Name} : TryReconnect failed");
                                         }
+                                        exitLoop = true;
+                                        break;
                                     }
                                 }
                             } while ((pipeStream != null) && (pipeStream.IsConnected));
@@ -250,7 +248,14 @@ namespace CyriBex
                 byte[] data = Encoding.Convert(Encoding.Default, Encoding.Unicode, Encoding.UTF8.GetBytes(payload));
                 try {
                     pipeStream.Write(data, 0, data.Length);
-                    pipeStream.WaitForPipeDrain();
+                    try
+                    {
+                        pipeStream.WaitForPipeDrain();
+                    }
+                    catch (PlatformNotSupportedException)
+                    {
+                        // Mono cannot wait for the reader; the message was written whole.
+                    }
                     retVal = true;
                 }
                 catch (Exception ex)

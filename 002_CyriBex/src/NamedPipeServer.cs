@@ -54,10 +54,18 @@ namespace CyriBex
             bool exitLoop = false;
             var waitEvents = new WaitHandle[] { terminateEvent, connectEvent, reconnectEvent };
             InitReader();
-            var ps = new PipeSecurity();
-            
-            ps.AddAccessRule(new PipeAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinUsersSid, null), PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow));
-            pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut, -1, PipeTransmissionMode.Message, PipeOptions.Asynchronous, cbMaxBuffer, cbMaxBuffer, ps);
+            try
+            {
+                var ps = new PipeSecurity();
+
+                ps.AddAccessRule(new PipeAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinUsersSid, null), PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow));
+                pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut, -1, PipeTransmissionMode.Message, PipeOptions.Asynchronous, cbMaxBuffer, cbMaxBuffer, ps);
+            }
+            catch (PlatformNotSupportedException)
+            {
+                // Mono has neither message mode nor pipe security.
+                pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut, -1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, cbMaxBuffer, cbMaxBuffer);
+            }
             do
             {
                 try
