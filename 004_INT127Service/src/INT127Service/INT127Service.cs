@@ -75,8 +75,8 @@ namespace INT127Service
             }
 
             StartPipes();
-            // NotInit is cleared before NIC setup starts in the background.
-            status.State = status.State & ~INT127Status.ServiceState.NotInit;
+            // NoService is cleared before NIC setup starts in the background.
+            status.State = status.State & ~INT127Status.ServiceState.NoService;
             initializeThread = new System.Threading.Thread(InitializeThreadFn);
             initializeThread.IsBackground = true;
             initializeThread.Start();
@@ -155,12 +155,12 @@ namespace INT127Service
             IxneFenLib.Win32.SetServiceStatus(ServiceHandle, ref serviceStatus);
         }
 
-        protected virtual bool OnPowerEvent(PowerBroadcastStatus powerStatus)
+        protected override bool OnPowerEvent(PowerBroadcastStatus powerStatus)
         {
             return true;
         }
 
-        protected virtual void OnSessionChange(SessionChangeDescription changeDescription)
+        protected override void OnSessionChange(SessionChangeDescription changeDescription)
         {
             // Session start, connect and unlock start the tray helper. The matching end events
             // stop it.
@@ -211,7 +211,7 @@ namespace INT127Service
         protected void RunNotifierApp()
         {
             NotifierApp.StartResult res = NotifierApp.Start();
-            if (res == NotifierApp.StartResult.success)
+            if (res == NotifierApp.StartResult.started)
             {
                 disconnecting = false;
             }
@@ -239,7 +239,7 @@ namespace INT127Service
                 if (nicDevice != null)
                 {
                     state.PrimaryState.Adapter = nicDevice;
-                    status.State = status.State & ~INT127Status.ServiceState.NoPrimaryAdapter;
+                    status.State = status.State & ~INT127Status.ServiceState.PrimaryAdapterNotFound;
                     state.RefreshPrimaryNic();
                     // A WiFi primary counts as connected even without a link.
                     if (nicDevice.IsConnected || nicDevice.IsWiFiNic())
@@ -814,7 +814,7 @@ namespace INT127Service
                             {
                                 if (Object.Equals(adapterState, state.PrimaryState))
                                 {
-                                    status.State = status.State & ~INT127Status.ServiceState.NoPrimaryAdapter;
+                                    status.State = status.State & ~INT127Status.ServiceState.PrimaryAdapterNotFound;
                                     if (!state.SwapMACActive)
                                     {
                                         SendStatus();
