@@ -14,8 +14,7 @@ namespace ACDeviceLib
     {
         public enum CR_RESULT : int
         {
-            CR_SUCCESS = 0x00,
-            CR_NO_SUCH_DEVNODE = 0x0D
+            CR_SUCCESS = 0x00
         }
 
         [StructLayout(LayoutKind.Sequential)]

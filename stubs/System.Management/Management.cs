@@ -25,7 +25,6 @@ namespace System.Management
         public ManagementPath(string className, string deviceId) { ClassName = className; DeviceId = deviceId; }
         public string ClassName { get; }
         internal string DeviceId { get; }
-        public override string ToString() { return $@"\\.\root\cimv2:{ClassName}.DeviceID=""{DeviceId}"""; }
     }
 
     public class PropertyData
