@@ -39,6 +39,7 @@ namespace System.Management
         List<PropertyData> properties;
 
         public ManagementObject(ManagementPath path) { Path = path; }
+        internal ManagementObject(ManagementPath path, List<PropertyData> properties) : this(path) { this.properties = properties; }
         public ManagementPath Path { get; }
         public ManagementPath ClassPath { get { return Path; } }
 
@@ -124,9 +125,7 @@ namespace System.Management
                 if (filters.All(f => properties.Any(p => p.Name.Equals(f.Key, StringComparison.OrdinalIgnoreCase)
                         && string.Equals(Convert.ToString(p.Value), f.Value, StringComparison.OrdinalIgnoreCase))))
                 {
-                    var item = new ManagementObject(new ManagementPath(device[DeviceTable.WmiClass], device[DeviceTable.DeviceId]));
-                    item.Get();
-                    found.Add(item);
+                    found.Add(new ManagementObject(new ManagementPath(device[DeviceTable.WmiClass], device[DeviceTable.DeviceId]), properties));
                 }
             }
             return found;
