@@ -36,12 +36,10 @@ namespace CyriBex
         }
 
         //=============================================================================
-        // starts pipe 
+        // starts pipe: the listener thread that the constructor started opens it, so a pipe
+        // already there is this server's own and stays
         public bool Start() 
         {
-            if (pipe != null) // sanity check
-                Terminate();
-           
             return true;
         }
 
