@@ -59,6 +59,10 @@ namespace DockUtilityTest
             Assert.Equal(INT127Command.ServiceCommand.EnablePassThru, command.Command);
             Assert.Equal(1, command.Setting);
 
+            string withEquals = string.Empty;
+            Assert.Equal("INT127Status", SolnoRia.JsonClassFromPayload("INT127Status={\"CurrentMac\":\"a=b\"}", ref withEquals));
+            Assert.Equal("{\"CurrentMac\":\"a=b\"}", withEquals);
+
             string none = string.Empty;
             Assert.Null(SolnoRia.JsonClassFromPayload("INT127Command", ref none));
             Assert.Empty(none);

@@ -162,7 +162,9 @@ namespace CyriBex
                                     result = pipeStream.BeginRead(data, 0, cbMaxBuffer, ReadCallback, this);
                                     result.AsyncWaitHandle.WaitOne();
                                     cbBytes = pipeStream.EndRead(result);
-                                    isReadMsgCompleted = result.IsCompleted;
+                                    // A message longer than the buffer takes several reads; a pipe that reads
+                                    // bytes marks no end of message.
+                                    isReadMsgCompleted = (pipeStream.ReadMode != PipeTransmissionMode.Message) || pipeStream.IsMessageComplete;
                                     result = null;              
                                 }
                                 catch (Exception ex)

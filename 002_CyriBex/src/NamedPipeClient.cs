@@ -113,6 +113,15 @@ namespace CyriBex
                 try
                 {
                     await pipe.ConnectAsync();
+                    try
+                    {
+                        // Read whole messages, as the server writes them.
+                        pipe.ReadMode = PipeTransmissionMode.Message;
+                    }
+                    catch (PlatformNotSupportedException)
+                    {
+                        // Mono has no message mode.
+                    }
                     connectEvent.Set();
                 }
                 catch (Exception ex)

@@ -15,7 +15,7 @@ namespace CyriBex
                 retVal = theArgs[0];
                 for (int i = 1; i < theArgs.Length; ++i)
                 {
-                    internalJson += theArgs[i];
+                    internalJson += ((1 < i) ? "=" : string.Empty) + theArgs[i];
                 }
             }
             return retVal;
