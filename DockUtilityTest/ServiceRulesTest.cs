@@ -86,7 +86,7 @@ namespace DockUtilityTest
             registry.WriteSubkey("Enabled", 1);
             Assert.True(registry.ReadSubkey("Enabled", out number, 0));
             Assert.Equal(1, number);
-            Assert.True(registry.ReadSubkey(@"Primary NIC\MAC", out number, 7));
+            Assert.False(registry.ReadSubkey(@"Primary NIC\MAC", out number, 7));
             Assert.Equal(7, number);
         }
     }

@@ -161,6 +161,7 @@ namespace DockUtilityTest
             Assert.Equal(DockMac, ReportedMac("7"));
             Assert.True(Status.State.HasFlag(INT127Status.ServiceState.NoService));
             Assert.Equal(1, Registry.GetValue(ProductKey, "Enabled", null));
+            Assert.Null(Member(typeof(NotifierApp), "instance"));
         }
 
         void SessionChange(SessionChangeReason reason)

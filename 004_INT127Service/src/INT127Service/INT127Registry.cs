@@ -76,10 +76,10 @@ namespace INT127Service
 
                 if (null != response)
                 {
-                    success = true;
                     // A value that is not a DWORD throws and is swallowed, leaving the default in
-                    // place and success already set to true.
+                    // place and success false.
                     value = (Int32)response;
+                    success = true;
                 }
             }
             catch (Exception)

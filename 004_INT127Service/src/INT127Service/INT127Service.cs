@@ -1118,13 +1118,13 @@ namespace INT127Service
                 List<WaitHandle> wh = new List<WaitHandle>();
                 try
                 {
-                    // The zero-timeout probe only logs that another holder exists. The next
-                    // WaitOne still blocks until the mutex is free.
+                    // The zero-timeout probe takes the mutex when it is free. Only when another
+                    // holder has it is that logged and the next WaitOne blocks until it is free.
                     if (!controlLock.WaitOne(0))
                     {
                         Logger.LogError(string.Format("{0}.{1} : controlLock in use", MethodBase.GetCurrentMethod().DeclaringType.Name, MethodBase.GetCurrentMethod().Name));
+                        controlLock.WaitOne();
                     }
-                    controlLock.WaitOne();
                     haveControlLock = true;
                 }
                 catch (AbandonedMutexException ame)
@@ -1266,6 +1266,7 @@ namespace INT127Service
                 }
                 else
                 {
+                    controlLock.ReleaseMutex();
                     retVal = true;
                 }
             });
@@ -1339,18 +1340,21 @@ namespace INT127Service
 
         protected void SendStatus()
         {
-            // Status is dropped unless a pipe exists and the notifier is running.
-            if ((serverPipe != null) && NotifierApp.IsRunning())
+            // Status is dropped unless a pipe exists and the notifier is running. The pipe is read
+            // once, as a pipe reset may clear serverPipe meanwhile.
+            NamedPipeServer pipe = serverPipe;
+            if ((pipe != null) && NotifierApp.IsRunning())
             {
-                serverPipe.SendMessage(status.ToJson());
+                pipe.SendMessage(status.ToJson());
             }
         }
 
         protected void SendStatus(INT127Status toSend)
         {
-            if ((serverPipe != null) && NotifierApp.IsRunning())
+            NamedPipeServer pipe = serverPipe;
+            if ((pipe != null) && NotifierApp.IsRunning())
             {
-                serverPipe.SendMessage(status.ToJson());
+                pipe.SendMessage(toSend.ToJson());
             }
         }
 

@@ -152,9 +152,12 @@ namespace INT127Service
                                 instance.inRetry = true;
                             }
 
-                            // The result of the retry is dropped, so this call still returns
-                            // failed.
-                            Start();
+                            // The retry's result is this call's; a later failure may retry again.
+                            result = Start();
+                            lock (instance)
+                            {
+                                instance.inRetry = false;
+                            }
                         }
                         else if (instance.notifierProcess != null)
                         {
@@ -204,11 +207,13 @@ namespace INT127Service
                         process.Kill();
                         process.WaitForExit();
                     }
-
-                    process.Dispose();
                 }
                 catch (Exception e)
                 {
+                }
+                finally
+                {
+                    process.Dispose();
                 }
             }
             
@@ -216,18 +221,19 @@ namespace INT127Service
         }
         public static void Terminate()
         {
-            if (instance != null)
+            // Stop needs an instance; its watchdog is ended before the notifier is stopped, so it
+            // cannot launch it again.
+            if (CreateInstance())
             {
                 instance.terminateEvent.Set();
                 // The loop wakes at once on the terminate signal, so Join waits at most for a
                 // Start that is already in progress.
                 instance.restartThread.Join();
+                Stop();
                 // A later Start or Stop calls CreateInstance, which makes a new instance and
                 // starts a new watchdog thread.
                 instance = null;
             }
-
-            Stop();
         }
 
         protected static Process[] FindRunningNotifier()
