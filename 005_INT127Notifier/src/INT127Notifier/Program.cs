@@ -32,7 +32,7 @@ namespace INT127Notifier
          private static void UnhandledExceptionHandler(object sender, UnhandledExceptionEventArgs ea)
          {
             Exception e = (Exception)ea.ExceptionObject;
-            Logger.LogError(string.Format("*** Unhandled exception:" + e.Message + "\n   " + e.StackTrace.ToString()));
+            Logger.LogError(string.Format("*** Unhandled exception:{0}\n   {1}", e.Message, e.StackTrace.ToString()));
          }
 
       }
