@@ -21,12 +21,13 @@ namespace ACDeviceLib
 
       }
 
-      ManagementObjectSearcher mos = new ManagementObjectSearcher(sQuery);
       try 
       {
         // Any failure during enumeration is swallowed, so the caller receives an empty or partial
         // list, never an exception.
-        foreach (ManagementObject mo in mos.Get())
+        using (ManagementObjectSearcher mos = new ManagementObjectSearcher(sQuery))
+        using (ManagementObjectCollection results = mos.Get())
+        foreach (ManagementObject mo in results)
         {
           moList.Add(mo);
         }
@@ -47,10 +48,11 @@ namespace ACDeviceLib
 
       }
 
-      ManagementObjectSearcher mos = new ManagementObjectSearcher(wmiScope, sQuery);
       try
       {
-        foreach (ManagementObject mo in mos.Get())
+        using (ManagementObjectSearcher mos = new ManagementObjectSearcher(wmiScope, sQuery))
+        using (ManagementObjectCollection results = mos.Get())
+        foreach (ManagementObject mo in results)
         {
           moList.Add(mo);
         }

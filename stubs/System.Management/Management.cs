@@ -87,7 +87,15 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectSearcher
+    /// <summary>
+    /// A search's objects; it holds nothing to release.
+    /// </summary>
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+    {
+        public void Dispose() { }
+    }
+
+    public class ManagementObjectSearcher : IDisposable
     {
         static readonly Regex wql = new Regex(@"^select \* from (\w+)(?: where (.*))?$", RegexOptions.IgnoreCase);
         static readonly Regex condition = new Regex(@"^\s*(\w+)\s*=\s*(?:'((?:[^'\\]|\\.)*)'|""((?:[^""\\]|\\.)*)""|(\S+))\s*$");
@@ -100,7 +108,7 @@ namespace System.Management
         /// <summary>
         /// Answers "select * from Class [WHERE Property=value [AND ...]]" in root\cimv2.
         /// </summary>
-        public List<ManagementObject> Get()
+        public ManagementObjectCollection Get()
         {
             Match match = wql.Match(query.Trim());
             if (!match.Success) throw new ArgumentException("Invalid query: " + query);
@@ -116,7 +124,7 @@ namespace System.Management
                     filters.Add(new KeyValuePair<string, string>(c.Groups[1].Value, Regex.Replace(value, @"\\(.)", "$1")));
                 }
             }
-            var found = new List<ManagementObject>();
+            var found = new ManagementObjectCollection();
             if (!scope.EndsWith("cimv2", StringComparison.OrdinalIgnoreCase)) return found;
             foreach (string[] device in DeviceTable.Read())
             {
@@ -130,6 +138,8 @@ namespace System.Management
             }
             return found;
         }
+
+        public void Dispose() { }
     }
 
     /// <summary>
