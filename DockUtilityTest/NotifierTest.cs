@@ -26,7 +26,7 @@ namespace DockUtilityTest
             service.PayloadReceived += (sender, e) =>
             {
                 string json = string.Empty;
-                Assert.Equal("INT127Command", SolnoRia.JsonClassFromPayload(((PayloadEventArgs)e).Payload, ref json));
+                Assert.Equal("INT127Command", JsonPayload.JsonClassFromPayload(((PayloadEventArgs)e).Payload, ref json));
                 lock (commands) commands.Add(INT127Command.CreateInstance(json));
             };
         }

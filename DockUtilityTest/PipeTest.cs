@@ -52,7 +52,7 @@ namespace DockUtilityTest
         public void PayloadNamesItsClassAndCarriesItsJson()
         {
             string json = string.Empty;
-            string className = SolnoRia.JsonClassFromPayload(new INT127Command(INT127Command.ServiceCommand.EnablePassThru, 1).ToJson(), ref json);
+            string className = JsonPayload.JsonClassFromPayload(new INT127Command(INT127Command.ServiceCommand.EnablePassThru, 1).ToJson(), ref json);
 
             Assert.Equal("INT127Command", className);
             INT127Command command = INT127Command.CreateInstance(json);
@@ -60,11 +60,11 @@ namespace DockUtilityTest
             Assert.Equal(1, command.Setting);
 
             string withEquals = string.Empty;
-            Assert.Equal("INT127Status", SolnoRia.JsonClassFromPayload("INT127Status={\"CurrentMac\":\"a=b\"}", ref withEquals));
+            Assert.Equal("INT127Status", JsonPayload.JsonClassFromPayload("INT127Status={\"CurrentMac\":\"a=b\"}", ref withEquals));
             Assert.Equal("{\"CurrentMac\":\"a=b\"}", withEquals);
 
             string none = string.Empty;
-            Assert.Null(SolnoRia.JsonClassFromPayload("INT127Command", ref none));
+            Assert.Null(JsonPayload.JsonClassFromPayload("INT127Command", ref none));
             Assert.Empty(none);
             Assert.Equal(INT127Command.ServiceCommand.Unknown, INT127Command.CreateInstance("{not json").Command);
         }

@@ -33,7 +33,7 @@ namespace DockUtilityTest
 
             status.State = State.NoService;
             string json = string.Empty;
-            SolnoRia.JsonClassFromPayload(status.ToJson(), ref json);
+            JsonPayload.JsonClassFromPayload(status.ToJson(), ref json);
             INT127Status received = INT127Status.CreateInstance(json);
             Assert.Equal(State.NoService, received.State);
             Assert.Equal(DockMac, received.CurrentMac);

@@ -289,7 +289,7 @@ namespace INT127Notifier
 
          string payloadAsJson = string.Empty;
 
-         string jsonClass = SolnoRia.JsonClassFromPayload(eventArgs.Payload, ref payloadAsJson);
+         string jsonClass = JsonPayload.JsonClassFromPayload(eventArgs.Payload, ref payloadAsJson);
 
          try
          {

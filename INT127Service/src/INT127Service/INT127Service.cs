@@ -543,7 +543,7 @@ namespace INT127Service
                 NotifierApp.IsAlive();
 
                 string payload = string.Empty;
-                string className = SolnoRia.JsonClassFromPayload(eArgs.Payload, ref payload);
+                string className = JsonPayload.JsonClassFromPayload(eArgs.Payload, ref payload);
                 try
                 {
                     if (className == "INT127Command")

@@ -4,14 +4,14 @@ using IxneFenLib;
 
 namespace CyriBex
 {
-    public abstract class BelviNia<T> where T : class, new()
+    public abstract class JsonEntity<T> where T : class, new()
     {
         //=====================================================================
-        protected BelviNia()
+        protected JsonEntity()
         {
         }
         //=====================================================================
-        public BelviNia(string asJson)
+        public JsonEntity(string asJson)
         {
             if (!String.IsNullOrEmpty(asJson))
                 this.FromJson(asJson);

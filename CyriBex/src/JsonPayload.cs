@@ -3,7 +3,7 @@ using IxneFenLib;
 
 namespace CyriBex
 {
-    public class SolnoRia
+    public class JsonPayload
     {
 
         public static string JsonClassFromPayload(string fromJson, ref string internalJson)
