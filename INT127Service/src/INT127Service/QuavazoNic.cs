@@ -34,7 +34,7 @@ namespace INT127Service
         static readonly int ccVidPid = quavazoNicVidPids[0].Length;
         static readonly String networkDeviceClass = @"Win32_NetworkAdapter";
 
-        protected QuavazoNic() : base((ManagementObject)null){ }
+        protected QuavazoNic() : base(null){ }
 
         public QuavazoNic(ManagementObject item) : base(item) { }
         public QuavazoNic(DEVINST devinst) : base(devinst) { }
@@ -53,7 +53,7 @@ namespace INT127Service
             {
                 foreach (NicDevice nicDevice in nics.Children)
                 {
-                    QuavazoNic nic = new QuavazoNic(nicDevice); ;
+                    QuavazoNic nic = new QuavazoNic(nicDevice);
 
                     bool physicalAdapter = nic.Get<bool>(@"PhysicalAdapter");
                     bool hardwareDevice = NicDevice.IsHardwareDeviceName(nic.PNPDeviceID);
@@ -76,7 +76,7 @@ namespace INT127Service
 
         public static bool IsQuavazoNic(String PnpDeviceId)
         {
-            bool belkingNic = false;
+            bool isQuavazo = false;
 
             // IDs that are shorter than the prefix are never a match, which also keeps Substring
             // from throwing.
@@ -88,13 +88,13 @@ namespace INT127Service
                 {
                     if (knownVidPid.ToUpper().Equals(vidPid))
                     {
-                        belkingNic = true;
+                        isQuavazo = true;
                         break;
                     }
                 }
             }
 
-            return belkingNic;
+            return isQuavazo;
         }
 
         /// <summary>
@@ -144,26 +144,26 @@ namespace INT127Service
         {
             NicDevice nic = NicDevice.FindNic(DeviceID);
 
-            QuavazoNic bn = null;
+            QuavazoNic quavazoNic = null;
 
             if (IsNetworkDevice(nic))
             {
-                bn = new QuavazoNic(nic);
+                quavazoNic = new QuavazoNic(nic);
             }
-            return bn;
+            return quavazoNic;
         }
 
         public static new QuavazoNic FindNic(DEVINST devInst)
         {
             NicDevice nic = NicDevice.FindNic(devInst);
 
-            QuavazoNic bn = null;
+            QuavazoNic quavazoNic = null;
 
             if (IsNetworkDevice(nic))
             {
-                bn = new QuavazoNic(nic);
+                quavazoNic = new QuavazoNic(nic);
             }
-            return bn;
+            return quavazoNic;
         }
 
         /// <summary>
@@ -215,8 +215,7 @@ namespace INT127Service
 
                         if (typeId != null)
                         {
-                            const int Ethernet802_3 = 0;
-                            if (Ethernet802_3 == ((Int32?)typeId))
+                            if (NicDevice.AdapterTypeIds.Ethernet802_3 == typeId)
                             {
                                 primary = nic;
                                 break;
