@@ -95,7 +95,7 @@ namespace CyriBex
             {
                 if (listenerThread.IsAlive)
                 {
-                    listenerThread.Join(); ;
+                    listenerThread.Join();
                 }
                 listenerThread = null;
             }
@@ -157,15 +157,12 @@ namespace CyriBex
                                 int cbBytes = 0;
                                 try 
                                 {
-                                    var result = (IAsyncResult)null;
-                                    cbBytes = 0;
-                                    result = pipeStream.BeginRead(data, 0, cbMaxBuffer, ReadCallback, this);
+                                    IAsyncResult result = pipeStream.BeginRead(data, 0, cbMaxBuffer, ReadCallback, this);
                                     result.AsyncWaitHandle.WaitOne();
                                     cbBytes = pipeStream.EndRead(result);
                                     // A message longer than the buffer takes several reads; a pipe that reads
                                     // bytes marks no end of message.
                                     isReadMsgCompleted = (pipeStream.ReadMode != PipeTransmissionMode.Message) || pipeStream.IsMessageComplete;
-                                    result = null;              
                                 }
                                 catch (Exception ex)
                                 {
@@ -272,7 +269,6 @@ namespace CyriBex
         // completion callback for asynchronous reads
         void ReadCallback(IAsyncResult result)
         {
-            var state = (NamedPipe)result.AsyncState;
         }
 
         // fire payload event

@@ -57,12 +57,12 @@ namespace CyriBex
                 var ps = new PipeSecurity();
 
                 ps.AddAccessRule(new PipeAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinUsersSid, null), PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow));
-                pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut, -1, PipeTransmissionMode.Message, PipeOptions.Asynchronous, cbMaxBuffer, cbMaxBuffer, ps);
+                pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Message, PipeOptions.Asynchronous, cbMaxBuffer, cbMaxBuffer, ps);
             }
             catch (PlatformNotSupportedException)
             {
                 // Mono has neither message mode nor pipe security.
-                pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut, -1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, cbMaxBuffer, cbMaxBuffer);
+                pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, cbMaxBuffer, cbMaxBuffer);
             }
             do
             {
@@ -71,7 +71,7 @@ namespace CyriBex
                     if (pipe == null) // sanity check
                     {
                         Logger.LogError($"{className}.{MethodBase.GetCurrentMethod().Name} - pipe is null");
-                        throw new System.Exception(string.Format("msg"));
+                        throw new System.Exception("msg");
                     }
 
                     if (!pipe.IsConnected) 
@@ -104,7 +104,6 @@ namespace CyriBex
    
         private void PipeConnectThread(IAsyncResult iar)
         {
-            var state = (NamedPipeServer)iar.AsyncState;
             connectEvent.Set();
         }
    
