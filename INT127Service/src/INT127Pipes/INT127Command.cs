@@ -51,9 +51,7 @@ namespace INT127Pipes
 
         public static INT127Command CreateInstance(string fromJson)
         {
-            INT127Command newInstance = new INT127Command(fromJson);
-
-            return newInstance;
+            return new INT127Command(fromJson);
         }
     }
 }

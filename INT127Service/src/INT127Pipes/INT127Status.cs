@@ -81,9 +81,7 @@ namespace INT127Pipes
 
         public static INT127Status CreateInstance(string fromJson)
         {
-            INT127Status newStatus = new INT127Status(fromJson);
-
-            return newStatus;
+            return new INT127Status(fromJson);
         }
     }
 }

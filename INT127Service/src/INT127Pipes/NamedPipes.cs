@@ -10,7 +10,7 @@ namespace INT127Pipes
     /// </summary>
     public class NamedPipes
     {
-        public static readonly string PipeName = $@"INT127NotifierPipe";
+        public static readonly string PipeName = @"INT127NotifierPipe";
 
         /// <summary>
         /// Returns false when the pipe is null or the message is not sent; no exception is raised

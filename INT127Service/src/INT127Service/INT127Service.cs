@@ -36,8 +36,8 @@ namespace INT127Service
             try
             {
                 INT127Logs.EventLog.SetupLogs();
-                INT127ServiceEventLog.Source = "Dock Utility";
-                INT127ServiceEventLog.Log = "Quavazo Dock Utility";
+                INT127ServiceEventLog.Source = INT127Logs.EventLog.serviceEventSourceName;
+                INT127ServiceEventLog.Log = INT127Logs.EventLog.logName;
                 serviceLogger = new ServiceLogger(INT127ServiceEventLog);
                 IxneFenLib.Logger.Init(serviceLogger);
                 CyriBex.PipesLib.InitLogger(serviceLogger);
@@ -259,7 +259,6 @@ namespace INT127Service
                 if (nicDevice2 != null)
                 {
                     state.AltPrimaryState.Adapter = nicDevice2;
-                    bool isConnected = nicDevice2.IsConnected;
                 }
                 if (state.PrimaryState.Adapter != null)
                 {
@@ -305,7 +304,7 @@ namespace INT127Service
                         if ((candidateNic != null) && candidateNic.IsQuavazoNic())
                         {
                             int connectionStatus = candidateNic.Get<int>("NetConnectionStatus");
-                            if (aValidMetworkConnectionStatus.Contains(connectionStatus))
+                            if (aValidNetworkConnectionStatus.Contains(connectionStatus))
                             {
                                 state.TargetState.Adapter = candidateNic;
                                 if (connectionStatus == networkConnectionStatusDisconnected)
@@ -419,7 +418,7 @@ namespace INT127Service
                 {
                     swapResult = DoSwapMac(/* Enable */ true, /*updateStatus*/ true, /*wait*/ true);
                 }
-                else if (!status.EnablePassThru)
+                else
                 {
                     swapResult = DoSwapMac(/* Enable */ false, /*updateStatus*/ true, /*wait*/ true);
                 }
@@ -466,7 +465,7 @@ namespace INT127Service
             deviceNotificationCallback = ServiceControlHandler;
             // Registering this handler routes the service controls to ServiceControlHandler,
             // including Stop, Shutdown and device events.
-            IxneFenLib.Win32.RegisterServiceCtrlHandlerEx(ServiceName, deviceNotificationCallback, new IntPtr(0));
+            IxneFenLib.Win32.RegisterServiceCtrlHandlerEx(ServiceName, deviceNotificationCallback, IntPtr.Zero);
 
             // Register for device notifications
             IxneFenLib.Win32.DEV_BROADCAST_DEVICEINTERFACE DeviceInterface = default(IxneFenLib.Win32.DEV_BROADCAST_DEVICEINTERFACE);
@@ -517,7 +516,6 @@ namespace INT127Service
             }
             else if (IxneFenLib.Win32.ServiceControl.DeviceEvent == control)
             {
-                IxneFenLib.Win32.DEV_BROADCAST_HDR hdr = (IxneFenLib.Win32.DEV_BROADCAST_HDR)Marshal.PtrToStructure(eventData, typeof(IxneFenLib.Win32.DEV_BROADCAST_HDR));
                 string deviceName = ACDeviceLib.NicDevice.GetDeviceNameFromDeviceEvent(eventData);
                 switch (eventType)
                 {
@@ -575,16 +573,12 @@ namespace INT127Service
 
         public static NicDevice FindNic(string DeviceID)
         {
-            NicDevice retVal = QuavazoNic.FindNic(DeviceID);
-            return retVal;
+            return QuavazoNic.FindNic(DeviceID);
         }
 
         protected bool IsNicDevice(string devname)
         {
-            bool retval = false;
-            NicDevice nicDevice = QuavazoNic.FindNic(devname);
-            retval = (nicDevice != null);
-            return retval;
+            return QuavazoNic.FindNic(devname) != null;
         }
 
         /// <summary>
@@ -1363,7 +1357,7 @@ namespace INT127Service
             ConnectionEventArgs eArgs = (ConnectionEventArgs)e;
             // The disconnecting flag allows one reset thread per disconnect. StartPipes and a
             // successful notifier start clear it.
-            if (!eArgs.IsConnected && !eArgs.IsConnected && !disconnecting && !shuttingDown)
+            if (!eArgs.IsConnected && !disconnecting && !shuttingDown)
             {
                 disconnecting = true;
                 Logger.LogWarn(string.Format("{0}.{1} : Client disconnected", MethodBase.GetCurrentMethod().DeclaringType.Name, MethodBase.GetCurrentMethod().Name));
@@ -1498,7 +1492,7 @@ namespace INT127Service
         /// Connection states accepted for the saved dock NIC. Any other status sends FindTargetNic
         /// to a fresh search.
         /// </summary>
-        private static readonly int[] aValidMetworkConnectionStatus = new int[] { networkConnectionStatusDisconnected, networkConnectionStatusConnected, networkConnectionStatusHardwareDisabled, networkConnectionStatusMediaDisconnected };
+        private static readonly int[] aValidNetworkConnectionStatus = new int[] { networkConnectionStatusDisconnected, networkConnectionStatusConnected, networkConnectionStatusHardwareDisabled, networkConnectionStatusMediaDisconnected };
 
         private System.ComponentModel.IContainer components;
         private System.Diagnostics.EventLog INT127ServiceEventLog;

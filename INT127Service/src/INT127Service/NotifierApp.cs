@@ -238,8 +238,7 @@ namespace INT127Service
 
         protected static Process[] FindRunningNotifier()
         {
-            Process[] results = System.Diagnostics.Process.GetProcessesByName(notifierExe.Replace(".exe", ""));
-            return results;
+            return System.Diagnostics.Process.GetProcessesByName(notifierExe.Replace(".exe", ""));
         }
 
         private void WatchdogThreadFn()
