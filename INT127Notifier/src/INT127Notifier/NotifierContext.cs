@@ -119,8 +119,8 @@ namespace INT127Notifier
          try
          {
             INT127Logs.EventLog.SetupLogs();
-            INT127NotifierEventLog.Source = @"Notifier";
-            INT127NotifierEventLog.Log = @"Quavazo Dock Utility";
+            INT127NotifierEventLog.Source = INT127Logs.EventLog.notifierEventSourceName;
+            INT127NotifierEventLog.Log = INT127Logs.EventLog.logName;
             notifierLogger = new NotifierLogger(INT127NotifierEventLog);
 
             Logger.Init(notifierLogger);
@@ -449,12 +449,11 @@ namespace INT127Notifier
       {
          // The format text comes from the about box label and takes the address as {0}.
          string IconText = string.Format(notifierIconTextFormat, status.CurrentMac);
-         string currentMacText = String.Format(status.CurrentMac);
 
          // Cut to 63 characters because NotifyIcon.Text throws ArgumentException beyond that on
          // .NET Framework.
          TrayIcon.Text = IconText.Substring(0, Math.Min(IconText.Length, 63));
-         CurrentMacMenuItem.Text = currentMacText;
+         CurrentMacMenuItem.Text = status.CurrentMac;
 
       }
 

@@ -98,7 +98,7 @@ namespace INT127Pipes
 
 
 
-      public static new INT127Command CastTo(object obj)
+      public static INT127Command CastTo(object obj)
       {
          return (INT127Command)obj;
       }
@@ -107,7 +107,7 @@ namespace INT127Pipes
 
 
 
-      public static new INT127Command CreateInstance(string fromJson)
+      public static INT127Command CreateInstance(string fromJson)
       {
          return new INT127Command(fromJson);
       }

@@ -158,7 +158,7 @@ namespace INT127Pipes
 
 
 
-      public static new INT127Status CastTo(object obj)
+      public static INT127Status CastTo(object obj)
       {
          return (INT127Status)obj;
       }
@@ -167,7 +167,7 @@ namespace INT127Pipes
 
 
 
-      public static new INT127Status CreateInstance(string fromJson)
+      public static INT127Status CreateInstance(string fromJson)
       {
          return new INT127Status(fromJson);
       }
