@@ -15,7 +15,7 @@ namespace ACDeviceLib
       // The class name is placed into the WQL text as given, so it must be a valid class name.
       string sQuery = string.Format("select * from {0}", wmiClass);
       // An empty filter means no WHERE clause, so every instance of the class is returned.
-      if (string.Empty != queryFilter && ""!= queryFilter)
+      if (string.Empty != queryFilter)
       {
         sQuery += string.Format(" WHERE {0}", queryFilter);
 
